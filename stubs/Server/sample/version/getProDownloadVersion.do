@@ -1,0 +1,1 @@
+{"version": "1", "isUnZip": 0, "isDownLoadZip": 1, "isSilentDownLoadZip": 0, "downloadMoudle": "default"}
