@@ -3,7 +3,7 @@
 using System;
 using System.Reflection;
 
-public static class Program
+public static class Installer
 {
     public static void Main()
     {
