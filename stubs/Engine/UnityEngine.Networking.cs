@@ -37,6 +37,7 @@ namespace UnityEngine.Networking
         readonly Dictionary<string, string> responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly CancellationTokenSource abort = new CancellationTokenSource();
         volatile bool done;
+        long responseCode;
 
         UnityWebRequest(string url, string method, DownloadHandler downloadHandler)
         {
@@ -53,7 +54,6 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public bool isNetworkError { get; private set; }
         public bool isHttpError => responseCode >= 400;
-        public long responseCode { get; private set; }
         public ulong downloadedBytes { get; private set; }
 
         public void SetRequestHeader(string name, string value)

@@ -34,7 +34,6 @@ namespace UnityEngine
         public T AddComponent<T>() where T : MonoBehaviour, new()
         {
             T component = new T();
-            component.gameObject = this;
             components.Add(component);
             component.SendMessage("Awake");
             return component;
@@ -43,7 +42,6 @@ namespace UnityEngine
 
     public class MonoBehaviour : Object
     {
-        public GameObject gameObject { get; internal set; }
         internal bool started;
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
 

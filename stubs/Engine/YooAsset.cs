@@ -43,16 +43,16 @@ namespace YooAsset
 
     public class ResourcePackage
     {
-        public readonly string PackageName;
+        readonly string packageName;
         internal string hostServer;
         internal List<string[]> bundles = new List<string[]>();
 
         internal ResourcePackage(string packageName)
         {
-            PackageName = packageName;
+            this.packageName = packageName;
         }
 
-        internal string CacheFolder => Application.dataPath + "/yoo/" + PackageName + "/";
+        internal string CacheFolder => Application.dataPath + "/yoo/" + packageName + "/";
 
         /// <summary>Reads the manifest at hostServer/manifest.txt; the bundles lie beside it.</summary>
         public InitializationOperation InitializeAsync(string hostServer)
