@@ -23,11 +23,10 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> all = new List<GameObject>();
         internal readonly List<MonoBehaviour> components = new List<MonoBehaviour>();
-        public string name;
 
+        /// <summary>The name is not kept: nothing here looks objects up by name.</summary>
         public GameObject(string name)
         {
-            this.name = name;
             all.Add(this);
         }
 

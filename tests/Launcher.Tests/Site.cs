@@ -31,7 +31,7 @@ public sealed class Site : IDisposable
         File.WriteAllText(Root + "/launcher.json", File.ReadAllText(Path.Combine(bin, "launcher.json")).Replace("localhost:8080", "localhost:" + port));
     }
 
-    public static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+    static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
 
     public static void Write(string path, byte[] bytes)
     {
