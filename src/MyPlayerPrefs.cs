@@ -24,9 +24,8 @@ public class MyPlayerPrefs
         try
         {
             Microsoft.Win32.RegistryKey rkey = GetRegistryKey();
-            // A missing value makes ToString throw; the catch then returns defaultValue without
-            // consulting PlayerPrefs.
-            value = rkey.GetValue(key).ToString();//这里有可能为null，当没有创建过次key的时候
+            // A missing value gives null, so PlayerPrefs is consulted below.
+            value = rkey.GetValue(key)?.ToString();//这里有可能为null，当没有创建过次key的时候
             rkey.Close();
 
             if (string.IsNullOrEmpty(value))

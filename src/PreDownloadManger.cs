@@ -210,7 +210,7 @@ public class PreDownloadManger : MonoSingleton<PreDownloadManger>
             retryCount = 5;
             for (int i = 0; i < retryCount; i++)
             {
-                UnityWebRequest uwr = UnityWebRequest.Get(remotePath);
+                using UnityWebRequest uwr = UnityWebRequest.Get(remotePath);
                 // Append mode writes new bytes after the partial file already on disk.
                 uwr.downloadHandler = new DownloadHandlerFile(filePath, true);
                 // Resumes from the partial length; with 400 of 1000 bytes on disk, this sends
@@ -218,16 +218,6 @@ public class PreDownloadManger : MonoSingleton<PreDownloadManger>
                 uwr.SetRequestHeader("Range", $"bytes={nowFileLength}-{totaleSize}");
                 // The request is not yielded, so the loop below can report progress every frame.
                 uwr.SendWebRequest();//使用yield return会阻塞下面的代码，导致下载进度得不到刷新
-                if (uwr.isNetworkError || uwr.isHttpError)
-                {
-                    if (i == retryCount - 1)
-                    {
-                        break;
-                    }
-                    Debug.LogWarning("预下载包出错:" + modeName + "  " + uwr.error);
-                    yield return new WaitForSeconds(1);
-                    continue;
-                }
 
                 while (!uwr.isDone)
                 {
@@ -247,6 +237,18 @@ public class PreDownloadManger : MonoSingleton<PreDownloadManger>
                     yield return null;
                 }
 
+                if (uwr.isNetworkError || uwr.isHttpError)
+                {
+                    if (i == retryCount - 1)
+                    {
+                        break;
+                    }
+                    Debug.LogWarning("预下载包出错:" + modeName + "  " + uwr.error);
+                    // The next attempt resumes after what this one wrote.
+                    nowFileLength = File.Exists(filePath) ? new FileInfo(filePath).Length : 0;
+                    yield return new WaitForSeconds(1);
+                    continue;
+                }
                 Debug.Log(modeName + "下载完成");
                 yield break;
             }
@@ -260,8 +262,9 @@ public class PreDownloadManger : MonoSingleton<PreDownloadManger>
     //判断本地压缩包和zip包是否一致 如果一致 isZip:true不进行下载 如果不一致 isZip:false进行下载
     IEnumerator JudgePackageIsComplete(string modeName, bool isUnZip = false)
     {
-        // Reset on every call so a true value from the previous module cannot carry over.
+        // Reset on every call so a value from the previous module cannot carry over.
         isComplate = false;
+        totaleSize = 0;
         //先要判断压缩包在不在本地，然后再去判断大小；（这是一个断点下载的过程）//如果不是此过程中，这些请求都可以省去了
         //1、文件不存在 2、文件大小不一致  
         string filePath = fileSaveZipPath + modeName + "_" + version;//可以理解为预下载的临时下载地址
@@ -389,15 +392,15 @@ public class PreDownloadManger : MonoSingleton<PreDownloadManger>
                 Debug.Log(ex);
                 int i = GetProcessId(filePath);
                 Debug.Log("重命名时获取占用文件的进程" + i);    //第三方工具(卸载cm360  探测360  269 9308)
-                // Gives up on this module only when a running process has this file as its main
-                // module.
+                // Gives up on this module when a running process has this file as its main module,
+                // and below when the rename left no zip to extract.
                 if (i > 0)
                 {
                     isException = true;
                 }
             }
 
-            if (isException)
+            if (isException || !File.Exists(filePath + ".zip"))
                 yield break;
         }
 
@@ -414,15 +417,20 @@ public class PreDownloadManger : MonoSingleton<PreDownloadManger>
 
         // Every module unpacks into the same yoo folder, and progress goes to the same callback
         // used for downloading.
+        string unZipError = null;
         yield return ZipUtil.UnZipFileCoro(filePath + ".zip", GetSavePath(moudleName), unZipKey, true, (progress) =>
         {
             progressFun?.Invoke(progress, "解压资源进度:");
         }, (error) =>
         {
             //这里进度条不再增加
+            unZipError = error;
         });
         //已经存在文件夹没有解压 isHaveZip为true
-        Debug.Log("解压：" + moudleName + "完成!");
+        if (unZipError != null)
+            Debug.LogWarning("解压：" + moudleName + "失败:" + unZipError);
+        else
+            Debug.Log("解压：" + moudleName + "完成!");
     }
 
     /// <summary>

@@ -29,7 +29,7 @@ namespace Happy_BuYu
             if (hasNewAppVersion)
             {
                 string appURL = Global.GetRemoteDownloadURL() + "/" + exeAppFileName + Global.agentId + ".exe" + responseInfo.version;
-                UnityWebRequest headRequest = UnityWebRequest.Head(appURL);
+                using UnityWebRequest headRequest = UnityWebRequest.Head(appURL);
                 UnityEngine.Debug.Log("新launch下载地址:" + appURL);
                 yield return headRequest.SendWebRequest();
                 if (!string.IsNullOrEmpty(headRequest.error))
@@ -86,7 +86,7 @@ namespace Happy_BuYu
         {
             string agentId = Global.agentId;
             string checkVersionUrl = Global.GetInterfaceURL() + "/data/getNewLaunchPackageInfo.do?pid=" + agentId;
-            WWW www = new WWW(checkVersionUrl);
+            using WWW www = new WWW(checkVersionUrl);
 
             while (!www.isDone)
             {

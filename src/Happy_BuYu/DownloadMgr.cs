@@ -369,11 +369,13 @@ namespace Happy_BuYu
                     fileResInfos.Add(info);
                     yield return request.SendWebRequest();
 
-                    info.moduleResInfo.completedCount++;
+                    if (string.IsNullOrEmpty(request.error) || i == retryCount - 1)
+                        info.moduleResInfo.completedCount++;
                     info.moduleResInfo.parallelCount--;
 
                     if (!string.IsNullOrEmpty(request.error))//下载出错
                     {
+                        fileResInfos.Remove(info);
                         isErrorStop = true;
                         UnityEngine.Debug.Log("下载失败" + $"({i}次)->" + url);
 

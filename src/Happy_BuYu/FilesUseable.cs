@@ -340,6 +340,7 @@ namespace Happy_BuYu
             if (!isSuccess)
             {
                 errorCount += 1;
+                loadingCount -= 1;
             }
         }
     }

@@ -36,7 +36,8 @@ namespace UnityEngine.Networking
         readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>();
         readonly Dictionary<string, string> responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly CancellationTokenSource abort = new CancellationTokenSource();
-        volatile bool done;
+        volatile bool done, disposed;
+        string failure;
         long responseCode;
 
         UnityWebRequest(string url, string method, DownloadHandler downloadHandler)
@@ -51,7 +52,7 @@ namespace UnityEngine.Networking
 
         public DownloadHandler downloadHandler { get; set; }
         public bool isDone => done;
-        public string error { get; private set; }
+        public string error => disposed ? throw new ObjectDisposedException(nameof(UnityWebRequest)) : failure;
         public bool isNetworkError { get; private set; }
         public bool isHttpError => responseCode >= 400;
         public ulong downloadedBytes { get; private set; }
@@ -83,7 +84,7 @@ namespace UnityEngine.Networking
                     responseCode = (long)response.StatusCode;
                     if (isHttpError)
                     {
-                        error = $"HTTP/1.1 {responseCode} {response.ReasonPhrase}";
+                        failure = $"HTTP/1.1 {responseCode} {response.ReasonPhrase}";
                         return;
                     }
                     if (downloadHandler == null)
@@ -105,7 +106,7 @@ namespace UnityEngine.Networking
             catch (Exception e)
             {
                 isNetworkError = true;
-                error = e.GetBaseException().Message;
+                failure = e.GetBaseException().Message;
             }
             finally
             {
@@ -114,9 +115,10 @@ namespace UnityEngine.Networking
             }
         }
 
-        /// <summary>Aborts a transfer still running.</summary>
+        /// <summary>Aborts a transfer still running; as in Unity, its error can no longer be read.</summary>
         public void Dispose()
         {
+            disposed = true;
             abort.Cancel();
         }
     }
@@ -178,7 +180,7 @@ namespace UnityEngine.Networking
 
 namespace UnityEngine
 {
-    public class WWW
+    public class WWW : IDisposable
     {
         readonly Networking.UnityWebRequest request;
 
@@ -191,6 +193,8 @@ namespace UnityEngine
         public bool isDone => request.isDone;
         public string error => request.error;
         public string text => request.downloadHandler.text;
+
+        public void Dispose() => request.Dispose();
 
         public static string UnEscapeURL(string s) => System.Net.WebUtility.UrlDecode(s);
     }

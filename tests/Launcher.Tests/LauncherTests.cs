@@ -137,6 +137,24 @@ public class LauncherTests
     }
 
     [Fact]
+    public void AModuleFileThatFailsOnceIsDownloadedAgainBeforeItsCrcListIsSaved()
+    {
+        using (Site site = new Site())
+        {
+            site.Edit(LauncherInfo, "\"isDotUseYoo\": 0", "\"isDotUseYoo\": 1");
+            string served = site.Served + "/update/package/hall/hall.cfg_5b040ac1db1d999f68fd318c02f19059";
+            File.Move(served, served + ".held");
+
+            site.Run(printed: line => { if (line.StartsWith("下载失败(0次)")) File.Move(served + ".held", served); });
+
+            AssertSameFile(served, site.Root + "/Catchfish_Data/bundle/data/hall/hall.cfg");
+            Assert.Equal(File.ReadAllLines(site.Served + "/update/package/hall.crc").OrderBy(line => line),
+                File.ReadAllLines(site.Root + "/Catchfish_Data/bundle/data/hall.crc").Where(line => line != "").OrderBy(line => line));
+            Assert.True(File.Exists(site.Root + "/Catchfish_Data/yoo/default_1"));
+        }
+    }
+
+    [Fact]
     public void AnEmptyModuleListCompletesAtOnceAndThePreDownloadFollows()
     {
         using (Site site = new Site())
@@ -217,6 +235,25 @@ public class LauncherTests
     }
 
     [Fact]
+    public void APreDownloadThatFailsIsRetriedAndResumed()
+    {
+        using (Site site = new Site())
+        {
+            string zip = site.Served + "/download/prozip/default_1.zip";
+
+            site.Run(printed: line =>
+            {
+                if (line.StartsWith("第一次request"))
+                    File.Move(zip, zip + ".held");
+                else if (line.StartsWith("Warning: 预下载包出错"))
+                    File.Move(zip + ".held", zip);
+            });
+
+            AssertSameFile(zip, site.Root + "/Catchfish_Data/yoo/default_1");
+        }
+    }
+
+    [Fact]
     public void APreDownloadModuleOutsideTheZipFolderIsSkipped()
     {
         using (Site site = new Site())
@@ -242,5 +279,7 @@ public class LauncherTests
         MyPlayerPrefs.SetInt(key + "_int", 42);
         Assert.Equal("value", MyPlayerPrefs.GetString(key, "none"));
         Assert.Equal(42, MyPlayerPrefs.GetInt(key + "_int", 7));
+        UnityEngine.PlayerPrefs.SetString(key + "_prefs", "saved");
+        Assert.Equal("saved", MyPlayerPrefs.GetString(key + "_prefs", "none"));
     }
 }

@@ -47,16 +47,28 @@ public sealed class Site : IDisposable
         File.WriteAllText(Path.Combine(Served, file), text.Replace(from, to));
     }
 
+    /// <summary>Standard output that hands each printed line to a watcher, on the launcher's thread.</summary>
+    sealed class Watched : StringWriter
+    {
+        public Action<string> Printed;
+
+        public override void WriteLine(string value)
+        {
+            base.WriteLine(value);
+            Printed?.Invoke(value);
+        }
+    }
+
     /// <summary>
-    /// Runs the launcher until it ends, with the answers as standard input; returns what it printed. The
-    /// statics that a new process starts without are reset first.
+    /// Runs the launcher until it ends, with the answers as standard input, handing each printed line to
+    /// printed; returns what it printed. The statics that a new process starts without are reset first.
     /// </summary>
-    public string Run(string answers = "")
+    public string Run(string answers = "", Action<string> printed = null)
     {
         Global.isQuitApp = false;
         AppUpdate.isDotUseYooDownload = false;
         TextWriter console = Console.Out;
-        StringWriter output = new StringWriter();
+        Watched output = new Watched { Printed = printed };
         Console.SetIn(new StringReader(answers));
         Console.SetOut(output);
         try
