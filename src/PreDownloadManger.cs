@@ -103,9 +103,9 @@ public class PreDownloadManger : MonoSingleton<PreDownloadManger>
             //初始化服务器静默包信息
             version = info.version;
             // Only the value 1 counts as true; any other number means false.
-            IsSilentDownLoadZip = info.isSilentDownLoadZip == 1 ? true : false;
-            isDownLoadZip = info.isDownLoadZip == 1 ? true : false;
-            isStartUnZip = info.isUnZip == 1 ? true : false;
+            IsSilentDownLoadZip = info.isSilentDownLoadZip == 1;
+            isDownLoadZip = info.isDownLoadZip == 1;
+            isStartUnZip = info.isUnZip == 1;
             listDownloadMoudle.Clear();
 
             // Empty segments are dropped, so "default||sound|" yields two modules.
