@@ -344,9 +344,9 @@ namespace Happy_BuYu
                     string byteSpeed = MathUtil.ByteToString(downloadSpeed);
                     ulong remainSeconds = downloadSpeed > 0 ? (totalBytes - downloadBytesSize) / downloadSpeed : 0;
                     if(bPreLoadFile)
-                    CallLoadProgress((float)currMultiLoadedBytes * 1f / (float)totalBytes, $"核心资源下载：{byteSize}/{totalSizeStr}  速度：{byteSpeed}/s  剩余时间：{remainSeconds}s");
+                    CallLoadProgress(currMultiLoadedBytes * 1f / totalBytes, $"核心资源下载：{byteSize}/{totalSizeStr}  速度：{byteSpeed}/s  剩余时间：{remainSeconds}s");
                     else
-                        CallLoadProgress((float)currMultiLoadedBytes  * 1f/ (float)totalBytes, $"完整资源下载：{byteSize}/{totalSizeStr}  速度：{byteSpeed}/s  剩余时间：{remainSeconds}s");
+                        CallLoadProgress(currMultiLoadedBytes * 1f / totalBytes, $"完整资源下载：{byteSize}/{totalSizeStr}  速度：{byteSpeed}/s  剩余时间：{remainSeconds}s");
                 }
                 yield return null;
             }
