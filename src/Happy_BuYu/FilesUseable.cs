@@ -222,9 +222,7 @@ namespace Happy_BuYu
 
                 willLoadFiles.Add(new WillLoadRemoteFileInfo(localFilePath, fileRemoteFullPath));
 
-                ulong fileSize = 0;
-                var hasSize =ulong.TryParse(temp[2], out fileSize);
-                if (hasSize)
+                if (ulong.TryParse(temp[2], out ulong fileSize))
                 {
                     totalBytes += fileSize;
                 }
